@@ -33,7 +33,7 @@ namespace IxveVo
             botao.Click += delegate { Close(); };
             Controls.AddRange(new Control[] { rotulo, barra, botao });
             Shown += delegate { new Thread(Trabalhar) { IsBackground = true }.Start(); };
-            // Cancelar, ou fechar durante o trabalho, para o trabalho; a janela fecha quando ele parar.
+            // Cancelar ou fechar para o trabalho; a janela so' fecha quando ele parar.
             FormClosing += (s, e) => { cancelado = true; e.Cancel = !terminou; };
         }
 
@@ -45,10 +45,9 @@ namespace IxveVo
                 // O launcher antigo pode ainda estar fechando quando o novo abre.
                 for (int i = 0; Program.PosAtualizacao && File.Exists(exe + ".old") && i < 20; i++)
                     try { File.Delete(exe + ".old"); } catch { Thread.Sleep(500); }
-                // launcher.cfg tem uma linha nome=valor por configuracao; base= e' o servidor.
+                // launcher.cfg: linhas nome=valor; base= e' o servidor.
                 string cfg = Path.Combine(Program.DirInstalacao, "launcher.cfg");
-                string salva = File.Exists(cfg) ? File.ReadAllLines(cfg).Where(l => l.StartsWith("base=")).Select(l => l.Substring(5)).LastOrDefault() : null;
-                string baseUrl = Program.BaseArgumento ?? salva ?? Program.BASE_URL_PADRAO;
+                string baseUrl = Program.BaseArgumento ?? (File.Exists(cfg) ? File.ReadAllLines(cfg).Where(l => l.StartsWith("base=")).Select(l => l.Substring(5)).LastOrDefault() : null) ?? Program.BASE_URL_PADRAO;
                 Manifesto m = LerManifesto(baseUrl);
                 if (m.BaseUrlNova != "" && m.BaseUrlNova != baseUrl)
                 {
@@ -94,7 +93,7 @@ namespace IxveVo
             {
                 string temp = Path.Combine(baixando, a.Caminho);
                 string destino = Path.Combine(Program.DirJogo, a.Caminho);
-                // Um arquivo completo em baixando, sobra de uma vez que parou, nao e' baixado de novo.
+                // Sobra completa de uma vez que parou: nao baixa de novo.
                 if (Confere(temp, a.Hash, a.Tamanho))
                     Somar(a.Tamanho);
                 else

@@ -8,7 +8,6 @@ EXE = RAIZ / "src/bin/Debug/net48/ATC_Launcher.exe"
 AMOSTRA = RAIZ / "stubs/amostra"
 JOGO = P("ATC/jogo")
 MAPA = (AMOSTRA / "dados/mapa.txt").read_bytes()
-HOME = os.environ["HOME"]
 
 
 def porta_livre():
@@ -20,7 +19,6 @@ def porta_livre():
 @pytest.fixture
 def servidor(tmp_path, monkeypatch):
     monkeypatch.chdir(tmp_path)
-    monkeypatch.setenv("HOME", str(tmp_path / "home"))
     processos = []
 
     def iniciar(pasta=AMOSTRA, *opcoes):
@@ -42,11 +40,11 @@ def esperar(condicao):
 
 
 def abrir(*args, exe=EXE):
-    return subprocess.Popen(["mono", exe, *args])
+    return subprocess.Popen(["mono", exe, *args], env=dict(os.environ, HOME=os.path.abspath("home")))
 
 
-def rodar(*args, exe=EXE):
-    return abrir(*args, exe=exe).wait(60)
+def rodar(*args, **kw):
+    return abrir(*args, **kw).wait(60)
 
 
 def log(pasta="ATC"):
@@ -87,12 +85,12 @@ def test_so_baixa_o_que_mudou_e_nao_abre(servidor):
 
 
 def test_erros_servidor_fora_e_arquivo_que_nao_confere(servidor):
-    # Without --dir the window shows the error until Fechar is clicked.
+    # --raiz: the error stays on screen until Fechar.
     launcher = abrir("--raiz", ".", "--base", "http://127.0.0.1:%d/" % porta_livre())
     esperar(lambda: "Erro: " in log())
     clicar_no_botao()
     assert launcher.wait(30) == 1
-    # With --dir it closes by itself; the bad download never reaches the game.
+    # --dir: it closes by itself; the bad file never reaches the game.
     pasta = P(shutil.copytree(AMOSTRA, "s"))
     assert rodar("--dir", "i", "--base", servidor(pasta), "--nao-abrir") == 0
     (pasta / "dados/mapa.txt").write_text("mapa novo")
@@ -113,11 +111,14 @@ def test_cancelar_durante_o_download(servidor):
 
 
 def test_instalacao_antiga_e_aproveitada(servidor):
+    pasta = P(shutil.copytree(AMOSTRA, "s"))
     shutil.copytree(AMOSTRA, "artemis-online/jogo")
-    P("artemis-online/launcher.cfg").write_text("base=" + servidor() + "\n")
+    os.renames("artemis-online/jogo/dados", "artemis-online/baixando/dados")
+    P("artemis-online/launcher.cfg").write_text("base=" + servidor(pasta))
+    (pasta / "dados/mapa.txt").unlink()  # so the leftover in baixando must serve
     assert rodar("--raiz", ".", "--nao-abrir") == 0
-    assert P("ATC/launcher.cfg").exists() and (JOGO / "ATC.exe").exists()
-    assert "Migracao do nome antigo: jogo movido" in log() and "Atualizado" not in log()
+    assert P("ATC/launcher.cfg").exists() and (JOGO / "dados/mapa.txt").read_bytes() == MAPA
+    assert "Migracao do nome antigo: jogo movido" in log() and log().count("Atualizado") == 1
 
 
 def test_servidor_novo_fica_no_launcher_cfg(servidor):
@@ -131,7 +132,7 @@ def test_servidor_novo_fica_no_launcher_cfg(servidor):
 
 def test_launcher_se_atualiza(servidor):
     shutil.copytree(RAIZ / "src", "v2", ignore=shutil.ignore_patterns("bin", "obj"))
-    subprocess.run(["dotnet", "build", "v2", "-p:Version=2.0.0", "-o", "v2/saida"], check=True, env=dict(os.environ, HOME=HOME))
+    subprocess.run(["dotnet", "build", "v2", "-p:Version=2.0.0", "-o", "v2/saida"], check=True)
     novo = P("v2/saida", EXE.name)
     exe = P(shutil.copytree(EXE.parent, "l"), EXE.name)
     assert rodar("--raiz", ".", "--base", servidor(AMOSTRA, "--launcher", novo, "--launcher-versao", "2.0.0"), "--nao-abrir", exe=exe) == 0

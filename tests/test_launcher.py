@@ -135,7 +135,7 @@ def test_launcher_se_atualiza(servidor):
     subprocess.run(["dotnet", "build", "v2", "-p:Version=2.0.0", "-o", "v2/saida"], check=True)
     novo = P("v2/saida", EXE.name)
     exe = P(shutil.copytree(EXE.parent, "l"), EXE.name)
-    assert rodar("--raiz", ".", "--base", servidor(AMOSTRA, "--launcher", novo, "--launcher-versao", "2.0.0"), "--nao-abrir", exe=exe) == 0
+    assert rodar("--raiz", ".", "--base", servidor(AMOSTRA, "--launcher", novo, "--launcher-versao", "3.0"), "--nao-abrir", exe=exe) == 0
     esperar(lambda: log().count("Saindo com codigo 0") == 2)
-    assert "Launcher 1.0.0.0" in log() and "Launcher 2.0.0.0" in log() and (JOGO / "ATC.exe").exists()
+    assert "Launcher 2.0.0.0" in log() and log().count("Atualizando o launcher") == 1 and (JOGO / "ATC.exe").exists()
     assert exe.read_bytes() == novo.read_bytes() and not P("l/ATC_Launcher.exe.old").exists()

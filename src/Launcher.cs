@@ -188,7 +188,7 @@ namespace IxveVo
                 if (Directory.Exists(sobraAntigo) && !Directory.Exists(sobraNovo))
                     try { Directory.Move(sobraAntigo, sobraNovo); } catch { }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // Any other failure stops the rest of this folder's migration. The old folder is
                 // left as it was, and the message says the game will be downloaded again.
